@@ -69,237 +69,186 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public unsafe static extern void* EncodePointer(void* _Ptr);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     [STAThread]
-    internal extern static u32 WinMainCRTStartup();
+    internal static partial u32 WinMainCRTStartup();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void* AllocateArray(u64 p0);
+    internal unsafe static partial void* AllocateArray(u64 p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 PLWinMain(HINSTANCE__* p0, i8* p1);
+    internal unsafe static partial i32 PLWinMain(HINSTANCE__* p0, i8* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void delete(void* p0, u64 p1);
+    internal unsafe static partial void delete(void* p0, u64 p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__std_exception_copy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static LabelUser* CopyLabelUser(LabelUser* p0, LabelUser* p1);
+    internal unsafe static partial LabelUser* CopyLabelUser(LabelUser* p0, LabelUser* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void DestroyLabelUser(LabelUser* p0);
+    internal unsafe static partial void DestroyLabelUser(LabelUser* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void* @new(u64 p0);
+    internal unsafe static partial void* @new(u64 p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void FreeArray(void* p0, u64 p1);
+    internal unsafe static partial void FreeArray(void* p0, u64 p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__std_exception_destroy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static void __std_exception_destroy(__std_exception_data* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i8* FILE_StripTrailingName(i8* p0);
+    internal unsafe static partial i8* FILE_StripTrailingName(i8* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 PL_UpdateTDRowsUsed(PLDLLParam* p0);
+    internal unsafe static partial i32 PL_UpdateTDRowsUsed(PLDLLParam* p0);
 
     [DllImport("user32.dll", EntryPoint = "IsWindowVisible", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i32 IsWindowVisible(HWND__* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void PLDLL_ACQUIMutex();
+    internal unsafe static partial void PLDLL_ACQUIMutex();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 PLAllocateTable(PLDLLParam* p0, i32 p1, i32 p2);
+    internal unsafe static partial i32 PLAllocateTable(PLDLLParam* p0, i32 p1, i32 p2);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxQueryExceptionSize", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static i32 __CxxQueryExceptionSize();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 FILE_IsAbsolutePath(i8* p0);
+    internal unsafe static partial i32 FILE_IsAbsolutePath(i8* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    internal unsafe extern static i8* ut_strdup(i8* p0);
+    internal unsafe static partial i8* ut_strdup(i8* p0);
 
     [DllImport("KERNEL32.dll", EntryPoint = "LoadResource", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static void* LoadResource(HINSTANCE__* p0, HRSRC__* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void UserMessage(i8* p0);
+    internal unsafe static partial void UserMessage(i8* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxDetectRethrow", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i32 __CxxDetectRethrow(void* p0);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxUnregisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static void __CxxUnregisterExceptionObject(void* p0, i32 p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxExceptionFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i32 __CxxExceptionFilter(void* p0, void* p1, i32 p2, void* p3);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("KERNEL32.dll", EntryPoint = "LockResource", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static void* LockResource(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("user32.dll", EntryPoint = "SetWindowLongA", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static i32 SetWindowLongA(HWND__* p0, i32 p1, i32 p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void PLDLL_RELUIMutex();
+    internal unsafe static partial void PLDLL_RELUIMutex();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 AllocateParamArray(PLDLLParam* p0, i32 p1);
+    internal unsafe static partial i32 AllocateParamArray(PLDLLParam* p0, i32 p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 AllocateParamList(PLDLLParam* p0, i32 p1);
+    internal unsafe static partial i32 AllocateParamList(PLDLLParam* p0, i32 p1);
 
     [DllImport("ucrtbase.dll", EntryPoint = "strncpy", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i8* strncpy(i8* p0, i8* p1, u64 p2);
 
     [SuppressUnmanagedCodeSecurity]
     [DllImport("user32.dll", EntryPoint = "GetWindowLongA", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i32 GetWindowLongA(HWND__* p0, i32 p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("KERNEL32.dll", EntryPoint = "GetModuleHandleExA", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static i32 GetModuleHandleExA(u32 p0, i8* p1, HINSTANCE__** p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void warn(i8* p0);
+    internal unsafe static partial void warn(i8* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("KERNEL32.dll", EntryPoint = "FreeResource", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static i32 FreeResource(void* p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("user32.dll", EntryPoint = "MoveWindow", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static i32 MoveWindow(HWND__* p0, i32 p1, i32 p2, i32 p3, i32 p4, i32 p5);
 
     [DllImport("KERNEL32.dll", EntryPoint = "FindResourceA", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static HRSRC__* FindResourceA(HINSTANCE__* p0, i8* p1, i8* p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void* PL_GetProc(i32 p0);
+    internal unsafe static partial void* PL_GetProc(i32 p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("user32.dll", EntryPoint = "SetParent", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     internal unsafe extern static HWND__* SetParent(HWND__* p0, HWND__* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ole32.dll", EntryPoint = "CoTaskMemFree", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static void CoTaskMemFree(void* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("user32.dll", EntryPoint = "GetClientRect", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static i32 GetClientRect(HWND__* p0, tagRECT* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i32 PLAllocateLabels(PLDLLParam* p0, i32 p1);
+    internal unsafe static partial i32 PLAllocateLabels(PLDLLParam* p0, i32 p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static i8* FILE_AddNameToPath(i8* p0, i8* p1);
+    internal unsafe static partial i8* FILE_AddNameToPath(i8* p0, i8* p1);
 
     [DllImport("vcruntime140.dll", EntryPoint = "__CxxRegisterExceptionObject", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal unsafe extern static i32 __CxxRegisterExceptionObject(void* p0, void* p1);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("KERNEL32.dll", EntryPoint = "SizeofResource", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static u32 SizeofResource(HINSTANCE__* p0, HRSRC__* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("KERNEL32.dll", EntryPoint = "GetModuleFileNameA", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static u32 GetModuleFileNameA(HINSTANCE__* p0, i8* p1, u32 p2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("vcruntime140.dll", EntryPoint = "__FrameUnwindFilter", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal unsafe extern static i32 __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
     [DllImport("ucrtbase.dll", EntryPoint = "terminate", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void terminate();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal unsafe extern static void* _getFiberPtrId();
+    internal unsafe static partial void* _getFiberPtrId();
 
     [DllImport("ucrtbase.dll", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     internal extern static void _cexit();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [DllImport("KERNEL32.dll", EntryPoint = "Sleep", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal extern static void Sleep(u32 p0);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     [DllImport("ucrtbase.dll", EntryPoint = "abort", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     internal extern static void abort();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal extern static void __security_init_cookie();
+    internal static partial void __security_init_cookie();
 
     [STAThread]
     internal unsafe static i32 WinMain(HINSTANCE__* hInstance, HINSTANCE__* hPrevInstance, i8* lpszCmdParam, i32 nCmdShow)

@@ -30,11 +30,13 @@ internal class PLCLRInstanceData {
     public static string PLEngineClass = "Planimate.Engine.PLEngineCore";
     public static string PLLicenseClass = "IxveVik.PLLicense.PLLicense";
 
+    public static void SetUpPLEngine() => throw new NotImplementedException();
+
     public static void Init() {
-        AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Module1.em);
+        AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Module1.ResolveAssembly);
         instances = new List<object>();
         assemblies = new List<Assembly>();
-        typetable = Module1.el();
+        typetable = Module1.BuildParamTypeMap();
     }
 
     public static void LogAssembly(Assembly A) {

@@ -130,23 +130,37 @@ namespace b {
 
 		[StructLayout(LayoutKind.Sequential, Size = 16)]
 		[NativeCppClass]
-		internal struct LabelUser
-			{
-		private long value;
+		internal unsafe struct LabelUser
+			{	// label list: count names, label n (from 1) named names[n - 1]
+		public int count;
+		public int unused;
+		public sbyte** names;
 }
 
 		[StructLayout(LayoutKind.Sequential, Size = 88)]
 		[NativeCppClass]
-		internal struct PLDLLParam
-			{
-		private long value;
+		internal unsafe struct PLDLLParam
+			{	// type: 0 value, 1 param array, 2 text, 3 label list, 4 table, 5 list; -1 left open by the host
+		public int type;
+		public int count;          // param array and list length
+		public double value;
+		public sbyte* text;
+		public double* data;       // param array; table cells, row after row
+		public int rows;
+		public int columns;
+		public int rows_used;
+		public int unused;
+		public LabelUser* labels;
+		public sbyte** list;
 }
 
 		[StructLayout(LayoutKind.Sequential, Size = 56)]
 		[NativeCppClass]
-		internal struct PLRoutineInfo
+		internal unsafe struct PLRoutineInfo
 			{
-		private long value;
+		public int count;          // params of the call
+		public int unused;
+		public PLDLLParam* @params;
 }
 
 		[StructLayout(LayoutKind.Sequential, Size = 5264)]

@@ -1,0 +1,14 @@
+// Stand-in for WPF's System.Windows.Media.Color (PresentationCore), which cannot load on this machine:
+// only the members the bridge calls.
+namespace System.Windows.Media
+{
+    public struct Color
+    {
+        public byte A { get; set; }
+        public byte R { get; set; }
+        public byte G { get; set; }
+        public byte B { get; set; }
+
+        public static Color FromRgb(byte r, byte g, byte b) => new Color { A = 255, R = r, G = g, B = b };
+    }
+}

@@ -1,0 +1,19 @@
+/* Stand-in for the Windows API functions (KERNEL32.dll, ole32.dll) that a run of the bridge reaches on this machine.
+   Built twice by the build, as ole32.dll.so and libKERNEL32.dll.so, so the .NET loader finds both DllImports. */
+#include <stdint.h>
+#include <stdlib.h>
+
+static uintptr_t cookie;
+
+static uintptr_t pointer_cookie(void)
+{
+    if (cookie == 0)
+        cookie = ((uintptr_t)&cookie * 2654435761u) | 1;
+    return cookie;
+}
+
+void *EncodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie()); }
+
+void *DecodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie()); }
+
+void CoTaskMemFree(void *ptr) { free(ptr); }
