@@ -28,7 +28,7 @@ internal partial class Module1
         string[] lines = File.ReadAllLines(path);
         for (int n = 0; n < lines.Length; n++)
         {
-            string line = lines[n].Split('#')[0].Trim();
+            string line = Regex.Match(lines[n], "^(\"[^\"]*\"|[^\"#])*").Value.Trim();
             if (line.Length == 0)
             {
                 continue;
@@ -106,7 +106,7 @@ internal partial class Module1
                     throw new FormatException("file or text expected");
                 }
                 i32 loaded = PLCLR_UserKeyLoad(Native(Unquote(t[2])), Native(Unquote(t[3])), Native(Unquote(t[4])), t[1] == "file" ? 1 : 0);
-                return "UserKeyLoad = " + loaded + (loaded != 0 ? "  ErrorDetail = " + GetObjectProperty(PLCLRInstanceData.pllicense, "ErrorDetail") : "");
+                return "UserKeyLoad = " + loaded + (loaded != 0 ? "  ErrorDetail = " + GetObjectProperty(PLCLRInstanceData.pllicense, "ErrorDetail").ToString().TrimEnd() : "");
             case "UserKeyValid":
                 return "UserKeyValid = " + PLCLR_UserKeyValid();
             case "UserKeyLookup":
@@ -121,7 +121,7 @@ internal partial class Module1
     }
 
     // Builds a param from its literal: 2.5, "text", array(1 2), table(1 2; 3 4), labels(a b), list("a" "b").
-    unsafe static void MakeParam(PLDLLParam* p, string token)
+    internal unsafe static void MakeParam(PLDLLParam* p, string token)
     {
         Match m = Regex.Match(token, "^(\\w+)\\((.*)\\)$");
         if (token.StartsWith("\""))
@@ -164,7 +164,7 @@ internal partial class Module1
         }
     }
 
-    unsafe static string ShowParam(PLDLLParam* p)
+    internal unsafe static string ShowParam(PLDLLParam* p)
     {
         Func<double, string> num = d => d.ToString(CultureInfo.InvariantCulture);
         Func<IntPtr, string> text = s => s == IntPtr.Zero ? "" : Marshal.PtrToStringAnsi(s);

@@ -2,6 +2,7 @@
    Built twice by the build, as ole32.dll.so and libKERNEL32.dll.so, so the .NET loader finds both DllImports. */
 #include <stdint.h>
 #include <stdlib.h>
+#include <unistd.h>
 
 static uintptr_t cookie;
 
@@ -17,3 +18,11 @@ void *EncodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie
 void *DecodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie()); }
 
 void CoTaskMemFree(void *ptr) { free(ptr); }
+
+/* The running program's path; only the program's own module (NULL) is asked for. */
+uint32_t GetModuleFileNameA(void *module, char *name, uint32_t size)
+{
+    ssize_t length = readlink("/proc/self/exe", name, size - 1);
+    name[length < 0 ? 0 : length] = 0;
+    return length < 0 ? 0 : (uint32_t)length;
+}

@@ -1,15 +1,16 @@
+using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 public class StartTests
 {
-    internal static string RunModel(string model)
+    // Runs the program b, as the README starts it, on a model; returns what it printed.
+    internal static string RunModel(string modelPath)
     {
-        string path = Path.GetTempFileName();
-        File.WriteAllText(path, model);
-        var run = Process.Start(new ProcessStartInfo("dotnet", "b.dll \"" + path + "\"") { RedirectStandardOutput = true, WorkingDirectory = System.AppContext.BaseDirectory });
+        var run = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "b"), "\"" + modelPath + "\"") { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory });
         string output = run.StandardOutput.ReadToEnd();
         run.WaitForExit();
         Assert.Equal(0, run.ExitCode);
@@ -17,11 +18,17 @@ public class StartTests
     }
 
     [Fact]
-    public void MainRunsTheModelAndReportsALineItCannotParse()
+    public void MainRunsTheExampleModel()
     {
-        string output = RunModel("UserKeyValid\nUserKeyLookpu Expiry\nUserKeyValid # still runs\n");
-        Assert.Contains("line 2: cannot run", output);
-        Assert.EndsWith("UserKeyValid = 0\n", output);
+        string output = RunModel("examples/model.txt");
+        Assert.Contains("Init = 0\nUserKeyLoad = 1  ErrorDetail = Licence violations encountered:\n - The licence is not signed\nUserKeyValid = 0\nUserKeyLookup = 0  Company = \"\"\n", output);
+        Assert.Contains("line 6: cannot run \"UserKeyLookpu Company\"", output);
+        Assert.Contains("New = 1\nNew = 2\nDelete 1\nNew = 1\nGetProperty = 0  Title = \"plain\"\nGetProperty = 0  Id = 2\n", output);
+        Assert.Contains("GetProperty = 0  Start = 46367.395833333336\nSetProperty = 0\nGetProperty = 0  Colour = 16744448", output);
+        Assert.Contains("GetProperty = 0  Values = table(1; 2; 3.5)\nSetProperty = 0\nGetProperty = 0  Codes = labels(low mid high)", output);
+        Assert.Contains("CallMethod = 0  Return = 3  arg1 = 2  arg2 = 13", output);
+        Assert.Contains("SetProperty = 7\nUserMessage: Sample failed\nCallMethod = 9\nUserMessage: Could not load file or assembly", output);
+        Assert.EndsWith("New = -1\nNew = -2\nSetOwner = 5\n", output);
     }
 
     static string order = "";

@@ -460,6 +460,7 @@ internal partial class Module1
 
     internal static void PLCLR_Delete(i32 w)
     {
+        w--;
         if (PLCLRInstanceData.instances != null && w >= 0 && w < PLCLRInstanceData.instances.Count)
         {
             if (PLCLRInstanceData.instances[w] != null)

@@ -30,7 +30,9 @@ internal class PLCLRInstanceData {
     public static string PLEngineClass = "Planimate.Engine.PLEngineCore";
     public static string PLLicenseClass = "IxveVik.PLLicense.PLLicense";
 
-    public static void SetUpPLEngine() => throw new NotImplementedException();
+    public static void SetUpPLEngine() {
+        plengine = Activator.CreateInstance(typeof(PLCLRInstanceData).Assembly.GetType(PLEngineClass));
+    }
 
     public static void Init() {
         AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(Module1.ResolveAssembly);
