@@ -120,6 +120,17 @@ internal partial class Module1
         }
     }
 
+    // Label n named by the label whose code is n.
+    unsafe static void SetLabels(PLDLLParam* p, (int code, string name)[] labels)
+    {
+        string[] names = new string[labels.Length == 0 ? 0 : labels.Max(l => l.code)];
+        foreach (var label in labels)
+        {
+            names[label.code - 1] = label.name;
+        }
+        SetLabels(p, names);
+    }
+
     unsafe static void SetText(PLDLLParam* p, string text)
     {
         p->type = 2;
@@ -185,22 +196,10 @@ internal partial class Module1
                     }
                     return 0;
                 case 22:
-                    var codes = (Dictionary<string, int>)value;
-                    string[] byCode = new string[codes.Count == 0 ? 0 : codes.Values.Max()];
-                    foreach (var label in codes)
-                    {
-                        byCode[label.Value - 1] = label.Key;
-                    }
-                    SetLabels(p, byCode);
+                    SetLabels(p, ((Dictionary<string, int>)value).Select(l => (l.Value, l.Key)).ToArray());
                     return 0;
                 case 23:
-                    var names = (Dictionary<int, string>)value;
-                    string[] byName = new string[names.Count == 0 ? 0 : names.Keys.Max()];
-                    foreach (var label in names)
-                    {
-                        byName[label.Key - 1] = label.Value;
-                    }
-                    SetLabels(p, byName);
+                    SetLabels(p, ((Dictionary<int, string>)value).Select(l => (l.Key, l.Value)).ToArray());
                     return 0;
                 case 24:
                     SetLabels(p, (string[])value);
