@@ -70,7 +70,7 @@ internal partial class Module1
             case "Init":
                 return "Init = " + PLCLR_Init();
             case "New":
-                return "New = " + PLCLR_New(Native(t[1]), Native(t[2]));
+                return "New = " + PLCLR_New(ToNativeString(t[1]), ToNativeString(t[2]));
             case "Delete":
                 PLCLR_Delete((i32)Number(t[1]));
                 return "Delete " + t[1];
@@ -78,10 +78,10 @@ internal partial class Module1
                 return "SetOwner = " + PLCLR_SetOwner((i32)Number(t[1]), (HWND__*)(IntPtr)long.Parse(t[2]), (i32)Number(t[3]));
             case "SetProperty":
                 MakeParam(p, t[3]);
-                return "SetProperty = " + PLCLR_SetProperty((i32)Number(t[1]), Native(t[2]), p);
+                return "SetProperty = " + PLCLR_SetProperty((i32)Number(t[1]), ToNativeString(t[2]), p);
             case "GetProperty":
                 p->type = t.Length > 3 ? (i32)Number(t[3]) : -1;
-                return "GetProperty = " + PLCLR_GetProperty((i32)Number(t[1]), Native(t[2]), p) + "  " + t[2] + " = " + ShowParam(p);
+                return "GetProperty = " + PLCLR_GetProperty((i32)Number(t[1]), ToNativeString(t[2]), p) + "  " + t[2] + " = " + ShowParam(p);
             case "CallMethod":
                 PLRoutineInfo* routine = (PLRoutineInfo*)AllocateArray((ulong)sizeof(PLRoutineInfo));
                 routine->count = t.Length - 3;
@@ -90,7 +90,7 @@ internal partial class Module1
                 {
                     MakeParam(routine->@params + i, t[3 + i]);
                 }
-                string shown = "CallMethod = " + PLCLR_CallMethod((i32)Number(t[1]), Native(t[2]), routine, p);
+                string shown = "CallMethod = " + PLCLR_CallMethod((i32)Number(t[1]), ToNativeString(t[2]), routine, p);
                 if (p->type != -1)
                 {
                     shown += "  Return = " + ShowParam(p);
@@ -105,19 +105,14 @@ internal partial class Module1
                 {
                     throw new FormatException("file or text expected");
                 }
-                i32 loaded = PLCLR_UserKeyLoad(Native(Unquote(t[2])), Native(Unquote(t[3])), Native(Unquote(t[4])), t[1] == "file" ? 1 : 0);
+                i32 loaded = PLCLR_UserKeyLoad(ToNativeString(Unquote(t[2])), ToNativeString(Unquote(t[3])), ToNativeString(Unquote(t[4])), t[1] == "file" ? 1 : 0);
                 return "UserKeyLoad = " + loaded + (loaded != 0 ? "  ErrorDetail = " + GetObjectProperty(PLCLRInstanceData.pllicense, "ErrorDetail").ToString().TrimEnd() : "");
             case "UserKeyValid":
                 return "UserKeyValid = " + PLCLR_UserKeyValid();
             case "UserKeyLookup":
-                return "UserKeyLookup = " + PLCLR_UserKeyLookup(Native(t[1]), p) + "  " + t[1] + " = " + ShowParam(p);
+                return "UserKeyLookup = " + PLCLR_UserKeyLookup(ToNativeString(t[1]), p) + "  " + t[1] + " = " + ShowParam(p);
         }
         throw new FormatException("unknown call " + call);
-    }
-
-    unsafe static i8* Native(string s)
-    {
-        return ToNativeString(s);
     }
 
     // Builds a param from its literal: 2.5, "text", array(1 2), table(1 2; 3 4), labels(a b), list("a" "b").
@@ -127,7 +122,7 @@ internal partial class Module1
         if (token.StartsWith("\""))
         {
             p->type = 2;
-            p->text = Native(Unquote(token));
+            p->text = ToNativeString(Unquote(token));
         }
         else if (!m.Success)
         {
@@ -152,11 +147,11 @@ internal partial class Module1
                     break;
                 case "labels":
                     PLAllocateLabels(p, values.Length);
-                    for (int i = 0; i < values.Length; i++) p->labels->names[i] = Native(values[i]);
+                    for (int i = 0; i < values.Length; i++) p->labels->names[i] = ToNativeString(values[i]);
                     break;
                 case "list":
                     AllocateParamList(p, values.Length);
-                    for (int i = 0; i < values.Length; i++) p->list[i] = Native(Unquote(values[i]));
+                    for (int i = 0; i < values.Length; i++) p->list[i] = ToNativeString(Unquote(values[i]));
                     break;
                 default:
                     throw new FormatException("unknown param " + token);
