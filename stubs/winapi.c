@@ -1,7 +1,6 @@
-/* Stand-in for the Windows API functions (KERNEL32.dll, ole32.dll) that a run of the bridge reaches on this machine.
-   Built twice by the build, as ole32.dll.so and libKERNEL32.dll.so, so the .NET loader finds both DllImports. */
+/* Stand-in for the Windows API functions (KERNEL32.dll) that a run of the bridge reaches on this machine.
+   Built by the build as libKERNEL32.dll.so, so the .NET loader finds the DllImports. */
 #include <stdint.h>
-#include <stdlib.h>
 #include <unistd.h>
 
 static uintptr_t cookie;
@@ -16,8 +15,6 @@ static uintptr_t pointer_cookie(void)
 void *EncodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie()); }
 
 void *DecodePointer(void *ptr) { return (void *)((uintptr_t)ptr ^ pointer_cookie()); }
-
-void CoTaskMemFree(void *ptr) { free(ptr); }
 
 /* The running program's path; only the program's own module (NULL) is asked for. */
 uint32_t GetModuleFileNameA(void *module, char *name, uint32_t size)

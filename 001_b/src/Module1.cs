@@ -260,7 +260,7 @@ internal partial class Module1
     {
         void* pStr = (void*)Marshal.StringToHGlobalAnsi(str);
         i8* result = ut_strdup((i8*)pStr);
-        CoTaskMemFree(pStr);
+        Marshal.FreeHGlobal((IntPtr)pStr);
         return result;
     }
 
@@ -270,7 +270,7 @@ internal partial class Module1
         PLDLL_ACQUIMutex();
         UserMessage((i8*)pError);
         PLDLL_RELUIMutex();
-        CoTaskMemFree(pError);
+        Marshal.FreeHGlobal((IntPtr)pError);
     }
 
     internal unsafe static string ToManagedString(i8* s)
