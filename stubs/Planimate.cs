@@ -1,6 +1,6 @@
 // Stand-in for the Planimate engine, the native host of the bridge: PLWinMain runs a model file (one PLCLR routine call
 // a line, see README) and prints what each call gives back; the host functions the bridge calls (messages, UI mutex,
-// text and file-name helpers, param allocation in the layouts of std/StateRecord.cs).
+// text and file-name helpers, param allocation in the layouts of NativeTypes.cs).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
