@@ -391,8 +391,8 @@ internal partial class Module1
     internal unsafe static i32 PLCLR_New(i8* dll_name, i8* class_name)
     {
         int result;
-        i32 num2;
-        Assembly bLL;
+        i32 slot;
+        Assembly assembly;
         Type type;
 
         type = null;
@@ -406,12 +406,12 @@ internal partial class Module1
                 PLCLRInstanceData.SetUpPLEngine();
             }
 
-            num2 = -1;
-            bLL = SearchAssemblies(dll_name, false);
+            slot = -1;
+            assembly = SearchAssemblies(dll_name, false);
 
-            if (bLL != null)
+            if (assembly != null)
             {
-                type = bLL.GetType(ToManagedString(class_name));
+                type = assembly.GetType(ToManagedString(class_name));
                 if (type != null)
                 {
                     ConstructorInfo constructor = type.GetConstructor(System.Type.EmptyTypes);
@@ -419,21 +419,21 @@ internal partial class Module1
                     int num3 = InitializeInstance(instance);
                     if (num3 == 0)
                     {
-                        int num4 = PLCLRInstanceData.instances.Count;
-                        num2 = 0;
-                        while (num2 < num4 && PLCLRInstanceData.instances[num2] != null)
+                        int count = PLCLRInstanceData.instances.Count;
+                        slot = 0;
+                        while (slot < count && PLCLRInstanceData.instances[slot] != null)
                         {
-                            num2++;
+                            slot++;
                         }
-                        if (num2 != num4)
+                        if (slot != count)
                         {
-                            PLCLRInstanceData.instances[num2] = instance;
+                            PLCLRInstanceData.instances[slot] = instance;
                         }
                         else
                         {
                             PLCLRInstanceData.instances.Add(instance);
                         }
-                        result = num2 + 1;
+                        result = slot + 1;
                     }
                     else
                     {
@@ -636,9 +636,9 @@ internal partial class Module1
     {
         int result;
         System.Reflection.MethodInfo? method = null;
-        object[]? array = null;
+        object[]? args = null;
         object? value = null;
-        ParameterInfo[]? array2 = null;
+        ParameterInfo[]? parameters = null;
         result = 5;
         w--;
 
@@ -649,22 +649,22 @@ internal partial class Module1
                 method = instance.GetType().GetMethod(ToManagedString(method_name));
                 if (method != null)
                 {
-                    array2 = method.GetParameters();
-                    array = AssignIoArrayParams(array2, routine, 0);
-                    if (array == null)
+                    parameters = method.GetParameters();
+                    args = AssignIoArrayParams(parameters, routine, 0);
+                    if (args == null)
                     {
                         ClearParams(routine);
                         result = 7;
                         return result;
                     }
 
-                    value = method.Invoke(instance, array);
+                    value = method.Invoke(instance, args);
                     result = 0;
                     if (value != null && presult != null && SetParam(presult, "Return", method.ReturnType, 0, value, 1) != 0)
                     {
                         result = 7;
                     } else {
-                        ConvertReturnParams(array2, array, routine, 0);
+                        ConvertReturnParams(parameters, args, routine, 0);
                     } 
                 }
                 else
@@ -691,29 +691,29 @@ internal partial class Module1
             PLCLRInstanceData.Init();
         }
 
-        Assembly bLL;
+        Assembly assembly;
         Type type;
 
-        bLL = LoadEmbeddedAssembly(34);
+        assembly = LoadEmbeddedAssembly(34);
 
-        if (bLL == null)
+        if (assembly == null)
         {
            return 11;
         }
 
-        bLL = LoadEmbeddedAssembly(32);
-        if (bLL == null)
+        assembly = LoadEmbeddedAssembly(32);
+        if (assembly == null)
         {
             return 11;
         }
 
-        bLL = LoadEmbeddedAssembly(33);
-        if (bLL == null)
+        assembly = LoadEmbeddedAssembly(33);
+        if (assembly == null)
         {
             return 11;
         }
 
-        type = bLL.GetType(PLCLRInstanceData.PLLicenseClass);
+        type = assembly.GetType(PLCLRInstanceData.PLLicenseClass);
         if (type != null)
         {
             ConstructorInfo constructorInfo = type.GetConstructor(System.Type.EmptyTypes);
@@ -903,13 +903,13 @@ internal partial class Module1
     [SecurityCritical]
     [PrePrepareMethod]
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-    internal static void ProcessUnloadHandler(object A_0, EventArgs A_1)
+    internal static void ProcessUnloadHandler(object sender, EventArgs e)
     {
         if (exitRegistered != 0 && Interlocked.Exchange(ref unloadGuard, 1) == 0)
         {
-            bool num = Interlocked.Decrement(ref moduleReferenceCount) == 0;
+            bool lastReference = Interlocked.Decrement(ref moduleReferenceCount) == 0;
             RaiseModuleUnloadReferenceCountEvent();
-            if (num)
+            if (lastReference)
             {
                 ExecDynamicUninitialization();
             }
