@@ -305,13 +305,12 @@ internal partial class Module1
         // Window Owner not set by owner window if WS_CHILD.
         HWND__* handle = (HWND__*)(void*)helper.Handle;
         u32 style = (u32)GetWindowLongA(handle, -16);
-        if (((uint)style & 1073741824u) != (0u))
+        if ((style & 1073741824u) != 0u)
         {
             SetWindowLongA(handle, -16, (i32)style & ~1073741824);
         }
 
-        IntPtr pOwner = (IntPtr)owner;
-        helper.Owner = pOwner;
+        helper.Owner = (IntPtr)owner;
         return 0;
     }
 
@@ -370,14 +369,12 @@ internal partial class Module1
     {
         int result;
         Type type = instance.GetType();
-        string name = "InitPLEngine";
-        MethodInfo method = type.GetMethod(name);
+        MethodInfo method = type.GetMethod("InitPLEngine");
         if (method != null)
         {
             if (PLCLRInstanceData.plengine != null)
             {
-                object[] @params = new object[] { PLCLRInstanceData.plengine };
-                method.Invoke(instance, @params);
+                method.Invoke(instance, new object[] { PLCLRInstanceData.plengine });
                 result = 0;
                 return result;
             }
@@ -416,8 +413,7 @@ internal partial class Module1
                 {
                     ConstructorInfo constructor = type.GetConstructor(System.Type.EmptyTypes);
                     instance = constructor.Invoke(new object[]{});
-                    int num3 = InitializeInstance(instance);
-                    if (num3 == 0)
+                    if (InitializeInstance(instance) == 0)
                     {
                         int count = PLCLRInstanceData.instances.Count;
                         slot = 0;
@@ -479,8 +475,7 @@ internal partial class Module1
             object instance = PLCLRInstanceData.instances[w];
             if (use_as_child != 0)
             {
-                int num = SetChildOwner(instance, hwnd);
-                if (num != 0)
+                if (SetChildOwner(instance, hwnd) != 0)
                 {
                     result = 3;
                     return result;
@@ -488,8 +483,7 @@ internal partial class Module1
             }
             else
             {
-                int num = SetWindowOwner(instance, hwnd);
-                if (num != 0)
+                if (SetWindowOwner(instance, hwnd) != 0)
                 {
                     result = 3;
                     return result;
@@ -635,7 +629,7 @@ internal partial class Module1
     internal unsafe static i32 PLCLR_CallMethod(i32 w, i8* method_name, PLRoutineInfo* routine, PLDLLParam* presult)
     {
         int result;
-        System.Reflection.MethodInfo? method = null;
+        MethodInfo? method = null;
         object[]? args = null;
         object? value = null;
         ParameterInfo[]? parameters = null;
