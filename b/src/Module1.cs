@@ -990,8 +990,8 @@ internal partial class Module1
     internal unsafe static string GetErrorMessage(NativeBuffer8* handle)
     {
         IntPtr intPtr = new IntPtr(*(long*)handle);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        return (string)gCHandle.Target;
+        GCHandle gcHandle = (GCHandle)intPtr;
+        return (string)gcHandle.Target;
     }
 
     [DebuggerStepThrough]
@@ -999,8 +999,8 @@ internal partial class Module1
     internal unsafe static NativeBuffer8* SetErrorMessage(NativeBuffer8* handle, string errorMessage)
     {
         IntPtr intPtr = new IntPtr(*(long*)handle);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Target = errorMessage;
+        GCHandle gcHandle = (GCHandle)intPtr;
+        gcHandle.Target = errorMessage;
         return handle;
     }
 
@@ -1009,8 +1009,8 @@ internal partial class Module1
     internal unsafe static void ReleaseLanguageSupportHandle(NativeBuffer8* handle)
     {
         IntPtr intPtr = new IntPtr(*(long*)handle);
-        GCHandle gCHandle = (GCHandle)intPtr;
-        gCHandle.Free();
+        GCHandle gcHandle = (GCHandle)intPtr;
+        gcHandle.Free();
         *(long*)handle = 0L;
     }
 

@@ -41,9 +41,9 @@ internal class PLCLRInstanceData {
         typetable = Module1.BuildParamTypeMap();
     }
 
-    public static void LogAssembly(Assembly A) {
-        if (!assemblies.Contains(A)) {
-            assemblies.Add(A);
+    public static void LogAssembly(Assembly assembly) {
+        if (!assemblies.Contains(assembly)) {
+            assemblies.Add(assembly);
         }
     }
 }
